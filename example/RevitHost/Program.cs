@@ -11,9 +11,9 @@ using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 internal static class Program
 {
     [STAThread]
-    private static void Main(string[] args)
+    private static void Main()
     {
-        var session = new UIApplication(new RevitApplication(args.Length > 0 ? args[0] : "2025"));
+        var session = new UIApplication(new RevitApplication("2025"));
         ExternalEvent.Session = session;
         var revit = new UIControlledApplication(session);
         var addin = new Molding.Revit.Bootstrap.Application();

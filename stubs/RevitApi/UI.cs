@@ -112,13 +112,7 @@ namespace Autodesk.Revit.UI
 
     public class ContextualHelp
     {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath)
-        {
-            HelpType = helpType;
-            HelpPath = helpPath;
-        }
-
-        public ContextualHelpType HelpType { get; }
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) => HelpPath = helpPath;
         public string HelpPath { get; }
     }
 
