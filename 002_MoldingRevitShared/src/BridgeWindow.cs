@@ -145,10 +145,16 @@ namespace Molding.Revit.Shared
             // The panel is hidden while retrying; if navigation fails again, OnNavigationCompleted
             // shows it once more.
             _offlinePanel.Visibility = Visibility.Collapsed;
+            // When the first load failed before the WebView existed, the whole setup runs again,
+            // so the per-plugin data folder, the message handler and the plugin's Initialize apply.
+            if (_webView.CoreWebView2 == null)
+            {
+                OnLoaded(sender, e);
+                return;
+            }
             try
             {
-                // With no environment argument this either completes immediately after a
-                // successful first load or attempts a default initialization.
+                // The WebView exists here, so with no environment argument this completes at once.
                 await _webView.EnsureCoreWebView2Async();
                 _webView.CoreWebView2.Navigate(StartupUrl());
             }
