@@ -173,8 +173,7 @@ namespace Molding.Revit.Bootstrap
             var binDir  = Path.GetDirectoryName(cfg)!;          // bin
             var bootstr = Path.GetDirectoryName(binDir)!;       // bootstrap
             var revitDir = Path.GetDirectoryName(bootstr)!;     // revit
-            var repo    = Path.GetDirectoryName(revitDir)!;     // repo root
-            return repo;
+            return Path.GetDirectoryName(revitDir)!;            // repo root
         }
 
         private static bool IsDevRepo()
